@@ -1,7 +1,6 @@
 using System;
 using System.Security.Cryptography;
 using System.Text;
-using BridaTor.Types.Memory;
 
 namespace BridaTor.Types.Memory.Example
 {
