@@ -1,8 +1,6 @@
 using System;
-using System.Buffers.Binary;
 using System.Linq;
 using System.Text;
-using System.Runtime.CompilerServices;
 
 namespace BridaTor.Types.Memory
 {
