@@ -167,13 +167,12 @@ namespace BridaTor.Types.Memory
             // calls reuse the cached value.
             if (other.GetHashCode() != this.GetHashCode()) return false;
 
-            var readOnlySpan = this._memory.Span;
-            var span1 = other._memory.Span;
-            int length = readOnlySpan.Length;
+            var span = this._memory.Span;
+            var otherSpan = other._memory.Span;
             
-            if (span1.Length != length) return false;
+            if (otherSpan.Length != span.Length) return false;
             
-            return span1.SequenceEqual(readOnlySpan);
+            return otherSpan.SequenceEqual(span);
         }
     }
 }

@@ -265,8 +265,7 @@ namespace BridaTor.Types.Memory
             var offset = 0;
             foreach (var b in buffers)
             {
-                var s = span.Slice(offset);
-                b.Memory.Span.CopyTo(s);
+                b.Memory.Span.CopyTo(span.Slice(offset));
                 offset += b.Length;
             }
 
