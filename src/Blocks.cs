@@ -49,42 +49,42 @@ namespace BridaTor.Types.Memory
         public Blocks(Block buffer1, Block buffer2)
         {
             var builder = ImmutableList<Block>.Empty.ToBuilder();
-            var l = 0;
+            var totalLength = 0;
             if (buffer1 != null && buffer1.Length > 0)
             {
                 builder.Add(buffer1);
-                l += buffer1.Length;
+                totalLength += buffer1.Length;
             }
             if (buffer2 != null && buffer2.Length > 0)
             {
                 builder.Add(buffer2);
-                l += buffer2.Length;
+                totalLength += buffer2.Length;
             }
             this._buffers = builder.ToImmutable();
-            this._totalLength = l;
+            this._totalLength = totalLength;
         }
 
         public Blocks(Block buffer1, Block buffer2, Block buffer3)
         {
             var builder = ImmutableList<Block>.Empty.ToBuilder();
-            var l = 0;
+            var totalLength = 0;
             if (buffer1 != null && buffer1.Length > 0)
             {
                 builder.Add(buffer1);
-                l += buffer1.Length;
+                totalLength += buffer1.Length;
             }
             if (buffer2 != null && buffer2.Length > 0)
             {
                 builder.Add(buffer2);
-                l += buffer2.Length;
+                totalLength += buffer2.Length;
             }
             if (buffer3 != null && buffer3.Length > 0)
             {
                 builder.Add(buffer3);
-                l += buffer3.Length;
+                totalLength += buffer3.Length;
             }
             this._buffers = builder.ToImmutable();
-            this._totalLength = l;
+            this._totalLength = totalLength;
         }
 
 
@@ -92,17 +92,17 @@ namespace BridaTor.Types.Memory
         public Blocks(IEnumerable<Block> buffers)
         {
             var builder = ImmutableList<Block>.Empty.ToBuilder();
-            var l = 0;
+            var totalLength = 0;
             foreach (var b in buffers)
             {
                 if (b != null && b.Length > 0)
                 {
                     builder.Add(b);
-                    l += b.Length;
+                    totalLength += b.Length;
                 }
             }
             this._buffers = builder.ToImmutable();
-            this._totalLength = l;
+            this._totalLength = totalLength;
         }
 
         /// <summary>
@@ -258,7 +258,7 @@ namespace BridaTor.Types.Memory
         /// The caller passes the exact sum of the block lengths. A smaller total makes Slice or
         /// CopyTo throw.
         /// </summary>
-        private static ReadOnlyMemory<byte> combine(int totalLength, IReadOnlyList<Block> buffers)
+        private static ReadOnlyMemory<byte> Combine(int totalLength, IReadOnlyList<Block> buffers)
         {
             var bytes = new byte[totalLength];
             var span = bytes.AsSpan();
@@ -278,12 +278,12 @@ namespace BridaTor.Types.Memory
             // A single block is returned as is, without copying.
             if (this._buffers.Count == 1) return this._buffers[0];
 
-            return Block.Wrap(combine(this._totalLength, this._buffers));
+            return Block.Wrap(Combine(this._totalLength, this._buffers));
         }
 
         public (Blocks head, Blocks body) GetHead(int headLength)
         {
-            var head = new List<Block> { };
+            var head = new List<Block>();
             // A headLength of zero or less puts every block in body. One at or beyond Length puts
             // all blocks in head and leaves body empty.
             var n = headLength;
