@@ -35,13 +35,13 @@ namespace BridaTor.Types.Memory
             }
         }
 
-        // Contract for this.ToByteArray
-        // the following are Int32 fields in machine byte order
-        private static readonly FieldInfo Field_OriginalSize = new(4, 4);
         /// <summary>
         /// Layout: bytes 4-7 hold the original size, 8-11 the compressed size, 12 the compression,
         /// 13 the hash kind and 32-63 the hash. Other bytes are never read.
         /// </summary>
+        // Contract for this.ToByteArray
+        // the following are Int32 fields in machine byte order
+        private static readonly FieldInfo Field_OriginalSize = new(4, 4);
         private static readonly FieldInfo Field_CompressedSize = new(8, 4);
 
         // these are byte fields
